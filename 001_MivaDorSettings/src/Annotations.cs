@@ -1,0 +1,10 @@
+using System;
+
+namespace MivaDor.Settings.Annotations {
+    /// <summary>
+    /// Marks a method that raises PropertyChanged for the property named by its argument.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute {
+    }
+}
