@@ -21,7 +21,7 @@ namespace MivaDor.Tests
             using (var server = new TestServer(c =>
             {
                 var h = c.Request.Headers;
-                seen = $"{h["User-Agent"]}|{h["Accept"]}|{h["X-Token"]}";
+                seen = $"{c.Request.RawUrl}|{h["User-Agent"]}|{h["Accept"]}|{h["X-Token"]}";
                 c.Response.Headers["X-Server"] = "test";
                 TestServer.Reply(c, Body);
             }))
@@ -31,8 +31,8 @@ namespace MivaDor.Tests
                 var progress = new List<double>();
                 client.OnProgressChanged += progress.Add;
 
-                Assert.Equal(Body, client.Get(server.Url));
-                Assert.Equal("MivaDorTest|text/plain|42", seen);
+                Assert.Equal(Body, client.Get(server.Url + "a%2Fb c?q=x%26y"));
+                Assert.Equal("/a%2Fb%20c?q=x%26y|MivaDorTest|text/plain|42", seen);
                 Assert.Equal("test", client.ResponseHeaders["X-Server"]);
                 Assert.Equal(0, progress[0]);
                 Assert.Equal(100, progress[progress.Count - 1], 6);

@@ -69,8 +69,8 @@ namespace MivaDor.WebToolkit
 
         private static Uri ToUri(string url)
         {
-            url = Uri.EscapeUriString(url);
-            // Relative URLs are rejected with a UriFormatException.
+            // Uri escapes what a URL may not hold, such as spaces, and keeps the %XX escapes
+            // already there. Relative URLs are rejected with a UriFormatException.
             return new Uri(url, UriKind.Absolute);
         }
 
