@@ -11,7 +11,7 @@ namespace MivaDor.WPFExtensions.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			Enum[] etyped = value as Enum[] ?? ((IEnumerable<Enum>)value).ToArray();
+			Enum[] etyped = value as Enum[] ?? ((System.Collections.IEnumerable)value).Cast<Enum>().ToArray();
 
 			string[] stringOut = new string[etyped.Length];
 
