@@ -22,8 +22,8 @@ namespace MivaDor.Settings {
         }
         [NotifyPropertyChangedInvocator]
         protected virtual void RaisePropertyChanged<T>(Expression<Func<T>> propertyExpression) {
-            var propertyName = (((propertyExpression?.Body as MemberExpression)
-                         ?.Member as PropertyInfo)?.Name);
+            var propertyName = ((propertyExpression?.Body as MemberExpression)
+                         ?.Member as PropertyInfo)?.Name;
             // A field or method call instead of a property gives no name, so nothing is raised.
             if (String.IsNullOrWhiteSpace(propertyName)) return;
             RaisePropertyChangedInternal(propertyName);

@@ -11,20 +11,16 @@ namespace MivaDor.WPFExtensions.Converters
 	{
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
-			Enum[] etyped = value as Enum[] ?? ((System.Collections.IEnumerable)value).Cast<Enum>().ToArray();
+			Enum[] enums = value as Enum[] ?? ((System.Collections.IEnumerable)value).Cast<Enum>().ToArray();
 
-			string[] stringOut = new string[etyped.Length];
+			string[] stringOut = new string[enums.Length];
 
-			for (int i = 0; i < etyped.Length; i++)
+			for (int i = 0; i < enums.Length; i++)
 			{
-				var s = etyped[i];
-
 				// Each matched word gets one space appended, so labels end with a trailing space.
 				// "HTTPServerError" becomes "HTTP Server Error ", because an uppercase run stops
 				// before a capital that starts a lowercase word.
-				var name = Regex.Replace(s.ToString(), "([A-Z]+(?=$|[A-Z][a-z])|[A-Z]?[a-z]+)", "$1 ");
-
-			    stringOut[i] = name;
+				stringOut[i] = Regex.Replace(enums[i].ToString(), "([A-Z]+(?=$|[A-Z][a-z])|[A-Z]?[a-z]+)", "$1 ");
 			}
 
 		    return stringOut;

@@ -205,9 +205,7 @@ namespace MivaDor.WebToolkit
                 if (ms == null)
                     return null;
                 // The body is always decoded as UTF-8, whatever charset the response declares.
-                var encoding = Encoding.UTF8;
-                var content = encoding.GetString(ms.ToArray());
-                return content;
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
@@ -229,8 +227,7 @@ namespace MivaDor.WebToolkit
 
             if ((contentBody != null) && contentBody.Any())
             {
-                var encoding = Encoding.UTF8;
-                var content = encoding.GetBytes(contentBody);
+                var content = Encoding.UTF8.GetBytes(contentBody);
                 // ContentLength must be set before the request stream is opened. An empty or null
                 // body sends no stream at all.
                 r.ContentLength = content.Length;
@@ -245,9 +242,7 @@ namespace MivaDor.WebToolkit
             {
                 if (ms == null)
                     return null;
-                var encoding = Encoding.UTF8;
-                var content = encoding.GetString(ms.ToArray());
-                return content;
+                return Encoding.UTF8.GetString(ms.ToArray());
             }
         }
 
